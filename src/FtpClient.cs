@@ -113,6 +113,7 @@ namespace FTPSWinNet
                 var completedTask = await Task.WhenAny(connectTask, timeoutTask);
                 if (completedTask == connectTask)
                 {
+                    await connectTask;
                     LogVerbose($"  ✓ ポート {_port} への接続成功");
                 }
                 else
